@@ -93,6 +93,96 @@ public class ModeTests
     }
 
     [Fact]
+    public void PresetModeList_ListsTheInstalledModes_AddAndClearChangeIt_AnUnknownModeIsRefused()
+    {
+        Firmware firmware = Start();
+        Assert.Equal(new[] { AllModes }, firmware.Run(":SERVice:LSEQuencer:PRESet?"));
+        Assert.Empty(firmware.Run(":SERV:LSEQ:PRES:CLE"));
+        Assert.Equal(new[] { "SEQAN" }, firmware.Run(":SERVice:PRODuction:LSEQuencer:PRESet?"));
+        firmware.Run(":SERV:LSEQ:PRES:ADD WCDMA");
+        firmware.Run(":SERV:LSEQ:PRES:ADD SOURCE");
+        firmware.Run(":SERV:LSEQ:PRES:ADD SEQAN");
+        Assert.Equal(new[] { "-224,\"Illegal parameter value\"" }, firmware.Run(":SERV:LSEQ:PRES:ADD NOSUCHMODE"));
+        Assert.Equal(new[] { "SEQAN,WCDMA,SOURCE" }, firmware.Run(":SERV:LSEQ:PRES?"));
+    }
+
+    [Fact]
+    public void SequenceFiles_LoadIntoTheFlexibleCaptureAndStoreBack_SaaListOnlyOnUxcAndCxa()
+    {
+        string[] steps = { "WCDMA ACP", "LTEADVFDD SEM" };
+        File.WriteAllLines(Temp("steps.seq"), steps);
+        Firmware firmware = Start();
+        Assert.Empty(firmware.Run($":MMEMory:LOAD:SEQuences:ALISt \"{Temp("steps.seq")}\""));
+        Assert.Equal(steps, FlexibleCapture(firmware).Sequence);
+        Assert.Empty(firmware.Run($":MMEM:STOR:SEQ:ALIS \"{Temp("copy.seq")}\""));
+        Assert.Equal(steps, File.ReadAllLines(Temp("copy.seq")));
+        Assert.StartsWith("-200,\"Could not find file", Assert.Single(firmware.Run($":MMEM:LOAD:SEQ:ALIS \"{Temp("missing.seq")}\"")));
+        Assert.Equal(new[] { UndefinedHeader }, firmware.Run($":MMEM:STOR:SEQ:SAAL \"{Temp("both.seq")}\""));
+
+        foreach (ProductFamilyEnum family in new[] { ProductFamilyEnum.UXC_Family, ProductFamilyEnum.CXA_X_Series })
+        {
+            LicenseUtil.InstrumentProductFamily = family;
+            try
+            {
+                firmware = Start();
+                Assert.Empty(firmware.Run($":MMEM:LOAD:SEQ:SAAL \"{Temp("steps.seq")}\""));
+                Assert.Empty(firmware.Run($":MMEM:STOR:SEQ:SAAL \"{Temp("both.seq")}\""));
+                Assert.Equal(steps, File.ReadAllLines(Temp("both.seq")));
+            }
+            finally
+            {
+                LicenseUtil.InstrumentProductFamily = ProductFamilyEnum.MXA_X_Series;
+            }
+        }
+    }
+
+    [Fact]
+    public void LeasedScpi_GraftsTheLeasedModesAndMeasurementsWithoutTheUselessNodes_TheGraftSetsTheLeasedValue()
+    {
+        var firmware = new Firmware();
+        var wcdma = (ApplicationBase)firmware.Modes.GetApplication("WCDMA");
+        var acp = (MeasurementBase)wcdma.GetMeasurement("ACP");
+        acp.ScpiAliasNames = new[] { "ACPX:EXTRa" };
+        foreach (string path in new[] { "SENSe:SYNC", "SENSe:ACPower:TRIGger", "SENSe:ACPower:AVERage:DETector",
+            "SENSe:ACPower:IF", "SENSe:ACPX:EXTRa:TRIGger", "CALCulate:ACPower:MARKer", "CALCulate:ACPower:LIMit:LLINe", "CALCulate:ACPX:EXTRa" })
+        {
+            ScpiUtil.FindOrCreateChildNode(wcdma.ApplicationTree, path);
+        }
+        firmware.Start();
+        ScpiTree tree = firmware.Mode.ApplicationTree;
+
+        foreach (string path in new[] { "SENSe:LSEQuencer:WCDMa:RADio", "SENSe:LSEQuencer:WCDMa:CHANnel", "SENSe:LSEQuencer:EDGE:SYNC",
+            "SENSe:LSEQuencer:TDSCdma:TDEMod", "SENSe:LSEQuencer:TDSCdma:SLOT", "SENSe:LSEQuencer:WLAN:DEMod", "SENSe:LSEQuencer:BTooth:IBEM",
+            "SENSe:LSEQuencer:LTETdd:PVTime", "SENSe:LSEQuencer:WCDMa:ACPower:AVERage", "SENSe:LSEQuencer:WCDMa:ACPX:EXTRa",
+            "CALCulate:LSEQuencer:WCDMa:ACPower:LIMit", "CALCulate:LSEQuencer:WCDMa:ACPX:EXTRa", "UNIT:LSEQuencer:WCDMa" })
+        {
+            Assert.True(tree.FindNode(path) != null, path + " is missing");
+        }
+        foreach (string path in new[] { "SENSe:LSEQuencer:WCDMa:SYNC", "SENSe:LSEQuencer:WCDMa:ACPower:TRIGger",
+            "SENSe:LSEQuencer:WCDMa:ACPower:AVERage:DETector", "SENSe:LSEQuencer:WCDMa:ACPower:IF", "SENSe:LSEQuencer:WCDMa:ACPX:EXTRa:TRIGger",
+            "CALCulate:LSEQuencer:WCDMa:ACPower:MARKer", "CALCulate:LSEQuencer:WCDMa:ACPower:LIMit:LLINe" })
+        {
+            Assert.True(tree.FindNode(path) == null, path + " is still there");
+        }
+        Assert.NotNull(wcdma.ApplicationTree.FindNode("SENSe:ACPower:TRIGger"));
+
+        Assert.Empty(firmware.Run(":LSEQ:WCDM:ACP 7"));
+        Assert.Equal(7, Value(acp.DataDictionary, "SENSe:ACPower"));
+        Assert.Equal(new[] { "7" }, firmware.Run(":SENSe:LSEQuencer:WCDMa:ACPower?"));
+    }
+
+    [Fact]
+    public void LicenceGatedLoads_AreNotThere()
+    {
+        Firmware firmware = Start();
+        foreach (string command in new[] { ":MMEMory:LOAD:MASK \"a.mask\"", ":MMEM:LOAD:SET:LTET CC1,\"a\"", ":MMEM:LOAD:SET:LTEF CC1,\"a\"",
+            ":MMEM:LOAD:EVMS:LTET \"a\"", ":MMEM:LOAD:EVMS:LTEF \"a\"", ":MMEM:LOAD:SET:WLAN \"a\"" })
+        {
+            Assert.Equal(new[] { UndefinedHeader }, firmware.Run(command));
+        }
+    }
+
+    [Fact]
     public void ModeExe_LaunchedDirectly_SaysItMustBeLaunchedFromXsa()
     {
         var start = new ProcessStartInfo("mono", $"\"{typeof(SequenceAnalyzerApplication).Assembly.Location}\"")
