@@ -183,6 +183,86 @@ public class ModeTests
     }
 
     [Fact]
+    public void PresetAndState_SystemPresetRestoresTheModeList_RecallRefreshesItFromTheMask()
+    {
+        Firmware firmware = Start();
+        firmware.Run(":SERV:LSEQ:PRES:CLE");
+        Assert.Empty(firmware.Run("*RST"));
+        Assert.Equal(new[] { "SEQAN" }, firmware.Run(":SERV:LSEQ:PRES?"));
+        Assert.Empty(firmware.Run(":SYSTem:PRESet"));
+        Assert.Equal(new[] { AllModes }, firmware.Run(":SERV:LSEQ:PRES?"));
+
+        firmware.Run(":SERV:LSEQ:PRES:CLE");
+        Assert.Empty(firmware.Run($":MMEMory:STORe:STATe \"{Temp("a.state")}\""));
+        Assert.Equal(new[] { "SEQAN" }, firmware.Run(":SERV:LSEQ:PRES?"));
+        Hashtable state = SerializeService.Recall(Temp("a.state"));
+        Assert.Equal("SEQAN", ((Hashtable)state["SystemApplication"])["Active Application"]);
+        Assert.IsType<Hashtable>(((Hashtable)state["SequenceAnalyzer"])["FlexibleCapture"]);
+
+        Assert.Empty(firmware.Run($":MMEMory:LOAD:STATe \"{Temp("a.state")}\""));
+        Assert.Equal(new[] { AllModesAndSource }, firmware.Run(":SERV:LSEQ:PRES?"));
+    }
+
+    [Fact]
+    public void RecalledState_IsRefusedAndTheMeasurementPresetWhenAModeIsNotPreloadedOrTheRfInputPortUnsupported()
+    {
+        Firmware firmware = Start();
+        firmware.Run($":MMEM:STOR:STAT \"{Temp("b.state")}\"");
+        try
+        {
+            FlexCapCommonFunctions.ApplicationPreloaded = false;
+            FlexibleCapture(firmware).Sequence.Add("WCDMA ACP");
+            Assert.Equal(new[] { "-200,\"Unable to Load State, Application is not Preloaded\"" }, firmware.Run($":MMEM:LOAD:STAT \"{Temp("b.state")}\""));
+            Assert.Empty(FlexibleCapture(firmware).Sequence);
+            FlexCapCommonFunctions.ApplicationPreloaded = true;
+            FlexCapCommonFunctions.RfInputPortSupported = false;
+            Assert.Equal(new[] { "-200,\"Unable to Load State, unsupported Rf Input Port is set\"" }, firmware.Run($":MMEM:LOAD:STAT \"{Temp("b.state")}\""));
+            Assert.Equal(new[] { AllModesAndSource }, firmware.Run(":SERV:LSEQ:PRES?"));
+        }
+        finally
+        {
+            FlexCapCommonFunctions.ApplicationPreloaded = FlexCapCommonFunctions.RfInputPortSupported = true;
+        }
+    }
+
+    [Fact]
+    public void MaskFileSet_SetsTheAcpAndSemValuesOfTheNamedMode_RefusesOtherFiles_PostsAnErrorForAMissingTable()
+    {
+        Firmware firmware = Start();
+        var acpTable = new Hashtable { { "CALCulate:ACPower", 2 } };
+        var modeTable = new Hashtable { { "SENSe:ACPower", 5 }, { "ACP", acpTable }, { "SEM", new Hashtable { { "SENSe:SEMask", 4 } } } };
+        var mask = new Hashtable { { "SystemApplication", new Hashtable { { "Active Application", "LTEATDD" } } }, { "LTEADVTDD", modeTable } };
+        SerializeService.Save(Temp("tdd.mask"), mask);
+        Assert.True(firmware.SaveRecall.DoImportDataFromFile(Temp("tdd.mask"), DataContainerType.DataContainerType_Mask, 0));
+        IApplication tdd = firmware.Modes.GetApplication("LTEADVTDD");
+        Assert.Equal((5, 2), (Value(tdd.GetMeasurement("ACP").DataDictionary, "SENSe:ACPower"), Value(tdd.GetMeasurement("ACP").DataDictionary, "CALCulate:ACPower")));
+        Assert.Equal(4, Value(tdd.GetMeasurement("SEM").DataDictionary, "SENSe:SEMask"));
+
+        File.Copy(Temp("tdd.mask"), Temp("tdd.state"), true);
+        Assert.False(firmware.SaveRecall.DoImportDataFromFile(Temp("tdd.state"), DataContainerType.DataContainerType_Mask, 0));
+
+        modeTable.Remove("SEM");
+        SerializeService.Save(Temp("tdd.mask"), mask);
+        firmware.SaveRecall.DoImportDataFromFile(Temp("tdd.mask"), DataContainerType.DataContainerType_Mask, 0);
+        Assert.Equal(new[] { "-230,\"\"" }, firmware.Messages.Errors);
+    }
+
+    [Fact]
+    public void ImportSequence_HoldsContinuousModeOffAndRestartsTheMeasurement_OnlyWithTheAnalyzer()
+    {
+        Firmware firmware = Start();
+        File.WriteAllLines(Temp("import.seq"), new[] { "WLAN EVM" });
+        firmware.Mode.ImportSequence(Temp("import.seq"), true, false);
+        Assert.Empty(FlexibleCapture(firmware).Restarts);
+        Assert.Empty(FlexibleCapture(firmware).Sequence);
+
+        firmware.Mode.ImportSequence(Temp("import.seq"), false, true);
+        Assert.Equal(new[] { false }, FlexibleCapture(firmware).Restarts);
+        Assert.True(firmware.Mode.ContinuousMode.Value);
+        Assert.Equal(new[] { "WLAN EVM" }, FlexibleCapture(firmware).Sequence);
+    }
+
+    [Fact]
     public void ModeExe_LaunchedDirectly_SaysItMustBeLaunchedFromXsa()
     {
         var start = new ProcessStartInfo("mono", $"\"{typeof(SequenceAnalyzerApplication).Assembly.Location}\"")
