@@ -263,6 +263,24 @@ public class ModeTests
     }
 
     [Fact]
+    public void View_RegistersTheSaveAndRecallPanels_ShowsTheMeasurementView_ItsKeysOpenTheirPanels()
+    {
+        Firmware firmware = Start();
+        using (Form window = firmware.CreateWindow(out SequenceAnalyzerApplicationView view))
+        {
+            Assert.IsType<FlexCapImportDataPanel>(firmware.SaveRecall.Panels[(SaveRecallPanelType.Recall, "SequenceAnalyzer")]);
+            Assert.IsType<FlexCapExportDataPanel>(firmware.SaveRecall.Panels[(SaveRecallPanelType.Save, "SequenceAnalyzer")]);
+            Assert.IsType<FlexibleCaptureMeasViewContainer>(Assert.Single(view.Controls.Cast<Control>()));
+            view.ShowRecall();
+            Assert.IsType<FlexCapRecallPanel>(PanelBase.Current);
+            view.ShowSave();
+            Assert.IsType<FlexCapSavePanelInfo>(PanelBase.Current);
+            view.PressModeSetup();
+            Assert.IsType<ModeSetupPanelBaseInfo>(PanelBase.Current);
+        }
+    }
+
+    [Fact]
     public void ModeExe_LaunchedDirectly_SaysItMustBeLaunchedFromXsa()
     {
         var start = new ProcessStartInfo("mono", $"\"{typeof(SequenceAnalyzerApplication).Assembly.Location}\"")
