@@ -1077,7 +1077,15 @@ namespace Agilent.SA.SequenceAnalyzer
                 }
                 else
                 {
-                    modeMask[j] = (SeqAnPresetModeMask)Enum.Parse(typeof(SeqAnPresetModeMask), curPresetModeMask[i]);
+                    string modeName = curPresetModeMask[i];
+                    foreach (SeqAnPresetModeMask mode in Enum.GetValues(typeof(SeqAnPresetModeMask)))
+                    {
+                        if (EnumUtils.GetGuiName(mode) == curPresetModeMask[i])
+                        {
+                            modeName = mode.ToString();
+                        }
+                    }
+                    modeMask[j] = (SeqAnPresetModeMask)Enum.Parse(typeof(SeqAnPresetModeMask), modeName);
                 }
                 seqanModeMask |= (int)(modeMask[j]);
                 j++;

@@ -104,6 +104,11 @@ public class ModeTests
         firmware.Run(":SERV:LSEQ:PRES:ADD SEQAN");
         Assert.Equal(new[] { "-224,\"Illegal parameter value\"" }, firmware.Run(":SERV:LSEQ:PRES:ADD NOSUCHMODE"));
         Assert.Equal(new[] { "SEQAN,WCDMA,SOURCE" }, firmware.Run(":SERV:LSEQ:PRES?"));
+
+        // A mode that is not installed stays in the list under its GuiName.
+        firmware.Modes.InstalledApplications.Remove("GSM");
+        firmware.Run(":SERV:LSEQ:PRES:ADD EDGEGSM");
+        Assert.Equal(new[] { "SEQAN,WCDMA,SOURCE,EDGEGSM" }, firmware.Run(":SERV:LSEQ:PRES?"));
     }
 
     [Fact]
