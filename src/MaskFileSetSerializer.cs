@@ -121,7 +121,7 @@ namespace Agilent.SA.SequenceAnalyzer
 
 
         /// <summary>
-        /// Recall mask-file-set from mask-file using specified filenameini.
+        /// Recall mask-file-set from mask-file using the specified file name.
         /// </summary>
         /// <param name="recallIndex"></param>
         /// <param name="fileName">if null, the common file-dialog box to select file-name is used.</param>

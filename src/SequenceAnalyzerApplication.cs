@@ -74,10 +74,10 @@ namespace Agilent.SA.SequenceAnalyzer
         private const int STEP_COUNT_UPPER_LIMIT = 5000; // AnalysisStepCount is limited to 5000.
 
         // LTE Adv Cevm TDD measurement
-        private Agilent.SA.Measurements.LteAdvCevm.LteAdvCevmMeasurementTdd m_cevmMeasurementTdd;
+        private LteAdvCevmMeasurementTdd m_cevmMeasurementTdd;
 
         // LTE Adv Cevm FDD measurement
-        private Agilent.SA.Measurements.LteAdvCevm.LteAdvCevmMeasurementFdd m_cevmMeasurementFdd;
+        private LteAdvCevmMeasurementFdd m_cevmMeasurementFdd;
 
         // WLAN Evm measurement
         private WlanEvmMeasurement m_evmWlanMeasurement;
@@ -429,10 +429,9 @@ namespace Agilent.SA.SequenceAnalyzer
                 StringParameter pFileName = new StringParameter(fileName);
                 pFileName.IsOptional = false;
                 //Add "MMEMory:STORe:SEQuences:ALISt <file_name>" command
-                ScpiCommand storeSeqListCommand = new ScpiCommand(new ScpiParameter[] { pFileName }, action);
                 MmemStorSequenceDelegate curMmemStorListAnalzyerDelegate = new MmemStorSequenceDelegate(DoMmemStorAnalyzerSequences);
                 action = new CommandUIAction(curMmemStorListAnalzyerDelegate, null, fileName);
-                storeSeqListCommand = new ScpiCommand(new ScpiParameter[] { pFileName }, action);
+                ScpiCommand storeSeqListCommand = new ScpiCommand(new ScpiParameter[] { pFileName }, action);
                 mmemStorSequences.AddChild(new ScpiNode("ALISt", storeSeqListCommand));
 
                 //Add "MMEMory:LOAD:SEQuences:ALISt <file_name>" command
@@ -442,7 +441,7 @@ namespace Agilent.SA.SequenceAnalyzer
                 mmemLoadSequences.AddChild(new ScpiNode("ALISt", loadSeqListCommand));
 
                 //If Source is installed, Add "MMEMory:STORe:SEQuences:SAAList <file_name>" command
-                if (Agilent.SA.Utils.LicenseUtil.InstrumentProductFamily == ProductFamilyEnum.UXC_Family || Agilent.SA.Utils.LicenseUtil.InstrumentProductFamily == ProductFamilyEnum.CXA_X_Series)
+                if (LicenseUtil.InstrumentProductFamily == ProductFamilyEnum.UXC_Family || LicenseUtil.InstrumentProductFamily == ProductFamilyEnum.CXA_X_Series)
                 {
                     curMmemStorListAnalzyerDelegate = new MmemStorSequenceDelegate(DoMmemStorAnalyzerAndSourceSequences);
                     action = new CommandUIAction(curMmemStorListAnalzyerDelegate, null, fileName);
@@ -489,8 +488,7 @@ namespace Agilent.SA.SequenceAnalyzer
             }
 
 
-            SeqAnPresetModeMask seqAnModeMask = new SeqAnPresetModeMask();
-            seqAnModeMask = SeqAnPresetModeMask.All;
+            SeqAnPresetModeMask seqAnModeMask = SeqAnPresetModeMask.All;
             EnumDataElement presetMask = new EnumDataElement(seqAnModeMask);
             EnumParameter pPresetMask = new EnumParameter(presetMask);
             AddPresetModeMaskDelegate curAddPresetModeMaskDelegate = new AddPresetModeMaskDelegate(DoAddPresetModeMask);
@@ -501,7 +499,6 @@ namespace Agilent.SA.SequenceAnalyzer
             action = new CommandUIAction(curClearPresetModeMaskDelegate);
             ScpiCommand clearPresetModeMaskCommand = new ScpiCommand(null, action);
             ScpiUtil.CreateOrUpdateNode(theTree, ":SERVice[:PRODuction]:LSEQuencer:PRESet:CLEar", clearPresetModeMaskCommand, null);
-            seqAnModeMask = SeqAnPresetModeMask.All;
             presetMask = new EnumDataElement(seqAnModeMask);
             pPresetMask = new EnumParameter(presetMask);
             ListDataElement presetModeMasks = new ListDataElement(new SeqAnPresetModeMask[0]);
@@ -514,8 +511,7 @@ namespace Agilent.SA.SequenceAnalyzer
             plPresetModeMasks.UseSadSingleDoublePatch = true;
             GetPresetModeMaskDelegate curGetPresetModeMaskDelegate = new GetPresetModeMaskDelegate(DoGetPresetModeMask);
             action = new QueryUIAction(curGetPresetModeMaskDelegate, presetModeMasks, null);
-            QueryUIAction geetPresetModeMaskQuery = (QueryUIAction)action;
-            ScpiQuery getPresetModeMaskQuery = new ScpiQuery(null, geetPresetModeMaskQuery, plPresetModeMasks);
+            ScpiQuery getPresetModeMaskQuery = new ScpiQuery(null, (QueryUIAction)action, plPresetModeMasks);
             ScpiUtil.CreateOrUpdateNode(theTree, ":SERVice[:PRODuction]:LSEQuencer:PRESet", null, getPresetModeMaskQuery);
         }
 
@@ -627,10 +623,9 @@ namespace Agilent.SA.SequenceAnalyzer
         /// do when export sequence to file.
         /// </summary>
         /// <param name="sw"></param>
-        protected override void DoExportSequence(System.IO.StreamWriter sw)
+        protected override void DoExportSequence(StreamWriter sw)
         {
             FlexCapCommonFunctions.DoExportSequence(sw);
-            return;
         }
         #endregion
 
@@ -641,7 +636,6 @@ namespace Agilent.SA.SequenceAnalyzer
         protected override void DoImportSequence(List<string> sequenceList)
         {
             FlexCapCommonFunctions.DoImportSequence(sequenceList);
-            return;
         }
 
         //[API]
@@ -663,7 +657,7 @@ namespace Agilent.SA.SequenceAnalyzer
             }
         }
 
-        #region SCPI commands (STEP 1)
+        #region SCPI commands
 
         /// <summary>
         /// Add specific SCPI subtrees right after adding the leased measurement SCPI subtree
@@ -984,7 +978,6 @@ namespace Agilent.SA.SequenceAnalyzer
         {
             if (!FlexCapCommonFunctions.CheckApplicationPreloaded())
             {
-                IMessageService iMessage = InstrumentServiceProvider.GetService<IMessageService>();
                 string errMessage = "Unable to Load State, Application is not Preloaded";
                 m_flexibleCaptureMeasurement.Preset();
                 throw new InvalidOperationException(errMessage);
@@ -992,7 +985,6 @@ namespace Agilent.SA.SequenceAnalyzer
 
             if (!FlexCapCommonFunctions.CheckAcqRfInputPort())
             {
-                IMessageService iMessage = InstrumentServiceProvider.GetService<IMessageService>();
                 string errMessage = "Unable to Load State, unsupported Rf Input Port is set";
                 m_flexibleCaptureMeasurement.Preset();
                 throw new InvalidOperationException(errMessage);
