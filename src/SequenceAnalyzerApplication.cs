@@ -429,8 +429,8 @@ namespace Agilent.SA.SequenceAnalyzer
                 StringParameter pFileName = new StringParameter(fileName);
                 pFileName.IsOptional = false;
                 //Add "MMEMory:STORe:SEQuences:ALISt <file_name>" command
-                MmemStorSequenceDelegate curMmemStorListAnalzyerDelegate = new MmemStorSequenceDelegate(DoMmemStorAnalyzerSequences);
-                action = new CommandUIAction(curMmemStorListAnalzyerDelegate, null, fileName);
+                MmemStorSequenceDelegate curMmemStorListAnalyzerDelegate = new MmemStorSequenceDelegate(DoMmemStorAnalyzerSequences);
+                action = new CommandUIAction(curMmemStorListAnalyzerDelegate, null, fileName);
                 ScpiCommand storeSeqListCommand = new ScpiCommand(new ScpiParameter[] { pFileName }, action);
                 mmemStorSequences.AddChild(new ScpiNode("ALISt", storeSeqListCommand));
 
@@ -443,8 +443,8 @@ namespace Agilent.SA.SequenceAnalyzer
                 //If Source is installed, Add "MMEMory:STORe:SEQuences:SAAList <file_name>" command
                 if (LicenseUtil.InstrumentProductFamily == ProductFamilyEnum.UXC_Family || LicenseUtil.InstrumentProductFamily == ProductFamilyEnum.CXA_X_Series)
                 {
-                    curMmemStorListAnalzyerDelegate = new MmemStorSequenceDelegate(DoMmemStorAnalyzerAndSourceSequences);
-                    action = new CommandUIAction(curMmemStorListAnalzyerDelegate, null, fileName);
+                    curMmemStorListAnalyzerDelegate = new MmemStorSequenceDelegate(DoMmemStorAnalyzerAndSourceSequences);
+                    action = new CommandUIAction(curMmemStorListAnalyzerDelegate, null, fileName);
                     storeSeqListCommand = new ScpiCommand(new ScpiParameter[] { pFileName }, action);
                     mmemStorSequences.AddChild(new ScpiNode("SAAList", storeSeqListCommand));
 
@@ -647,13 +647,13 @@ namespace Agilent.SA.SequenceAnalyzer
             }
             else
             {
-                bool rememberedContinousMode = ContinuousMode.Value;
+                bool rememberedContinuousMode = ContinuousMode.Value;
                 ContinuousMode.Value = false;
 
                 base.ImportSequence(path, hasSource, hasAnalyzer);
                 this.CurrentMeasurement.AbortAndRestart();
 
-                ContinuousMode.Value = rememberedContinousMode;
+                ContinuousMode.Value = rememberedContinuousMode;
             }
         }
 
@@ -678,31 +678,31 @@ namespace Agilent.SA.SequenceAnalyzer
             ScpiNode mode = sense_lseq.FindChild(subTreeName);
             ScpiNode ccalc = calc_lseq.FindChild(subTreeName);
             ScpiNode cunit = unit_lseq.FindChild(subTreeName);
-            ScpiNode message = sense_meas.FindChild(iMeas.ScpiName);
-            ScpiNode measure = calc_meas.FindChild(iMeas.ScpiName);
+            ScpiNode sense = sense_meas.FindChild(iMeas.ScpiName);
+            ScpiNode calc = calc_meas.FindChild(iMeas.ScpiName);
             ScpiNode unit = null;
             if (unit_meas != null)
             {
                 unit = unit_meas.FindChild(iMeas.ScpiName);
             }
-            ScpiNode messageTree = null;
-            ScpiNode measureTree = null;
+            ScpiNode senseTree = null;
+            ScpiNode calcTree = null;
             ScpiNode unitTree = null;
-            ScpiNode messageTree2 = null;
-            ScpiNode measureTree2 = null;
+            ScpiNode senseTree2 = null;
+            ScpiNode calcTree2 = null;
             ScpiNode unitTree2 = null;
 
-            if (message != null)
+            if (sense != null)
             {
-                messageTree = message.DeepCopy();
-                mode.AddChild(messageTree);
-                RemoveScpiNode(USELESS_SENSE_NODE_NAME, mode, messageTree, true);
+                senseTree = sense.DeepCopy();
+                mode.AddChild(senseTree);
+                RemoveScpiNode(USELESS_SENSE_NODE_NAME, mode, senseTree, true);
             }
-            if (measure != null)
+            if (calc != null)
             {
-                measureTree = measure.DeepCopy();
-                ccalc.AddChild(measureTree);
-                RemoveScpiNode(USELESS_CALCULATE_NODE_NAME, ccalc, measureTree, true);
+                calcTree = calc.DeepCopy();
+                ccalc.AddChild(calcTree);
+                RemoveScpiNode(USELESS_CALCULATE_NODE_NAME, ccalc, calcTree, true);
             }
             if (unit != null)
             {
@@ -715,27 +715,27 @@ namespace Agilent.SA.SequenceAnalyzer
             {
                 foreach (string meas in aMeas.ScpiAliasNames)
                 {
-                    message = subTree.FindNode("SENSe:" + meas);
-                    measure = subTree.FindNode("CALCulate:" + meas);
-                    if (message != null)
+                    sense = subTree.FindNode("SENSe:" + meas);
+                    calc = subTree.FindNode("CALCulate:" + meas);
+                    if (sense != null)
                     {
-                        while (message.Parent != sense_meas)
+                        while (sense.Parent != sense_meas)
                         {
-                            message = message.Parent;
+                            sense = sense.Parent;
                         }
-                        messageTree2 = message.DeepCopy();
-                        mode.AddChild(messageTree2);
-                        RemoveScpiNode(USELESS_SENSE_NODE_NAME, mode, messageTree2, true);
+                        senseTree2 = sense.DeepCopy();
+                        mode.AddChild(senseTree2);
+                        RemoveScpiNode(USELESS_SENSE_NODE_NAME, mode, senseTree2, true);
                     }
-                    if (measure != null)
+                    if (calc != null)
                     {
-                        while (measure.Parent != calc_meas)
+                        while (calc.Parent != calc_meas)
                         {
-                            measure = measure.Parent;
+                            calc = calc.Parent;
                         }
-                        measureTree2 = measure.DeepCopy();
-                        ccalc.AddChild(measureTree2);
-                        RemoveScpiNode(USELESS_CALCULATE_NODE_NAME, ccalc, measureTree2, true);
+                        calcTree2 = calc.DeepCopy();
+                        ccalc.AddChild(calcTree2);
+                        RemoveScpiNode(USELESS_CALCULATE_NODE_NAME, ccalc, calcTree2, true);
                     }
                     if (unit != null)
                     {
@@ -771,18 +771,18 @@ namespace Agilent.SA.SequenceAnalyzer
                 mode = sense_lseq.AddChild(subTreeName);
             }
 
-            ScpiNode sense_mode_channel = sense_mode.FindChild("RADio");
-            ScpiNode sense_mode_common = sense_mode.FindChild("CHANnel");
+            ScpiNode sense_mode_radio = sense_mode.FindChild("RADio");
+            ScpiNode sense_mode_channel = sense_mode.FindChild("CHANnel");
             ScpiNode senseTree1 = null;
             ScpiNode senseTree2 = null;
 
+            if (sense_mode_radio != null)
+            {
+                senseTree1 = sense_mode_radio.DeepCopy();
+            }
             if (sense_mode_channel != null)
             {
-                senseTree1 = sense_mode_channel.DeepCopy();
-            }
-            if (sense_mode_common != null)
-            {
-                senseTree2 = sense_mode_common.DeepCopy();
+                senseTree2 = sense_mode_channel.DeepCopy();
             }
             if (senseTree1 != null)
             {
@@ -877,7 +877,7 @@ namespace Agilent.SA.SequenceAnalyzer
             ScpiNode childNode = srcTree.FindNode(anchor);
             if (childNode != null)
             {
-                GetLeasdMeasParams(childNode, measParamList);
+                GetLeasedMeasParams(childNode, measParamList);
             }
         }
 
@@ -887,7 +887,7 @@ namespace Agilent.SA.SequenceAnalyzer
         /// </summary>
         /// <param name="parentNode">parent node. Search starts from here. Must not be null.</param>
         /// <param name="measParamList">list on which the parameters found are added</param>
-        private void GetLeasdMeasParams(ScpiNode parentNode, List<IParameter> measParamList)
+        private void GetLeasedMeasParams(ScpiNode parentNode, List<IParameter> measParamList)
         {
             SAScpiCommand command = parentNode.Command as SAScpiCommand;
             if (command != null)
@@ -907,7 +907,7 @@ namespace Agilent.SA.SequenceAnalyzer
 
             for (int i = 0; i < parentNode.Children.Count; i++)
             {
-                GetLeasdMeasParams(parentNode.Children[i], measParamList);
+                GetLeasedMeasParams(parentNode.Children[i], measParamList);
             }
         }
 
