@@ -413,7 +413,7 @@ namespace Agilent.SA.SequenceAnalyzer
             // Add Sense Commands
             base.AddScpi(theTree);
 
-            IScpiAction action = new CommandUIAction();
+            IScpiAction action;
             InitializeSerializers();
 
             if (LicenseUtil.IsDiskAccessAllowed)
